@@ -645,7 +645,7 @@ public class HauntedForest : Script
 
     private void StopFire(Ped playerPed)
     {
-        if (playerPed != null && playerPed.Exists())
+        if (fireActive && playerPed != null && playerPed.Exists())
         {
             Function.Call(Hash.STOP_ENTITY_FIRE, (Entity)playerPed);
         }
