@@ -59,7 +59,7 @@ namespace GTA
 
         public Vector3 Position
         {
-            get { return AttachedTo != null && AttachedTo.Exists() ? AttachedTo.Position + position : position; }
+            get { return AttachedTo != null ? AttachedTo.Position + position : position; }
             set { position = value; }
         }
 
