@@ -87,10 +87,10 @@ public class ForestTests
             Host.ClockHours = 12;
             Run(0.1);
             Host.ClockHours = 23;
-            Host.Effects.Clear();
+            int earlier = Host.Effects.Count;
             Run(40.2);
             Entity[] ring = Scene.All(Lantern);
-            Effect[] started = Host.Effects.ToArray();
+            Effect[] started = Host.Effects.Skip(earlier).ToArray();
             if (ring.Length > 0)
             {
                 lanterns = true;
@@ -121,8 +121,8 @@ public class ForestTests
             Assert.DoesNotContain(Host.Effects, e => e.Active);
             if (!started.Any(e => e.Looped) && ring.Length == 0)
             {
-                Assert.Equal(8, Host.Effects.Count);
-                Assert.All(Host.Effects, e => Assert.Equal(started[0].Name, e.Name));
+                Assert.Equal(8, Host.Effects.Count - earlier);
+                Assert.All(Host.Effects.Skip(earlier), e => Assert.Equal(started[0].Name, e.Name));
                 Assert.True(player.IsRagdoll);
                 AssertNear(new Vector3(0f, -12f, 4f), player.Velocity);
             }
