@@ -9,13 +9,13 @@ using GTA.Native;
 public class HauntedForest : Script
 {
     // --- CONFIGURATION ---
-    private readonly Vector3 HauntedForestZone = new Vector3(-1434f, 4609f, 56f);
+    private readonly Vector3 zoneCenter = new Vector3(-1434f, 4609f, 56f);
     private readonly float zoneRadius = 250f;
 
     // --- STATE VARIABLES ---
     private bool isInHauntedZone = false;
     private bool timecycleActive = false;
-    private bool eventTriggered = false;
+    private bool ghostCopTriggered = false;
     private bool soundPlayed = false;
     private SoundPlayer spookySoundPlayer = null;
 
@@ -26,8 +26,8 @@ public class HauntedForest : Script
 
     // --- GHOST COP PROPS ---
     private readonly List<Prop> ghostCops = new List<Prop>();
-    private bool propsSpawned = false;
-    private int propsSpawnTime = 0;
+    private bool ghostCopsSpawned = false;
+    private int ghostCopsSpawnTime = 0;
 
     // --- FIRE EFFECT ---
     private bool fireActive = false;
@@ -37,10 +37,10 @@ public class HauntedForest : Script
     private int lastSpookyEventTime = 0;
     private readonly Random random = new Random();
     private readonly string[] bloodEffects = { "blood_animal_maul", "td_blood_stab", "ent_sht_blood", "blood_fall" };
-    private bool isPtfxActive = false;
-    private string chosenEffect = "";
-    private int ptfxStartTime = 0;
-    private int lastPtfxSpawnTime = 0;
+    private bool isBloodFxActive = false;
+    private string chosenBloodEffect = "";
+    private int bloodFxStartTime = 0;
+    private int lastBloodFxSpawnTime = 0;
 
     // --- LANTERN PROPS ---
     private readonly List<Prop> lanterns = new List<Prop>();
@@ -146,7 +146,7 @@ public class HauntedForest : Script
         bool isInTimeWindow = currentHour >= 23 || currentHour < 4;
 
         // Check forest zone
-        float distance = playerPos.DistanceTo(HauntedForestZone);
+        float distance = playerPos.DistanceTo(zoneCenter);
         bool isInsideZoneNow = distance <= zoneRadius;
 
         if (isInTimeWindow)
@@ -205,11 +205,11 @@ public class HauntedForest : Script
                     }
                 }
 
-                // Trigger Ghost Police Cars at 30s of accumulated zone time
-                if (!eventTriggered && accumulatedZoneTime >= 30000)
+                // Spawn the Ghost Cop Car at 30s of accumulated zone time
+                if (!ghostCopTriggered && accumulatedZoneTime >= 30000)
                 {
-                    TriggerHauntedEvent(playerPed);
-                    eventTriggered = true;
+                    SpawnGhostCop(playerPed);
+                    ghostCopTriggered = true;
                 }
 
                 // Trigger random spooky event every exactly 30s (if Skeleton Boss is present) or 40s (if not)
@@ -286,9 +286,9 @@ public class HauntedForest : Script
         }
     }
 
-    private void TriggerHauntedEvent(Ped playerPed)
+    private void SpawnGhostCop(Ped playerPed)
     {
-        DeleteProps();
+        DeleteGhostCops();
 
         // Spawn 1 Ghost Cop Car at fixed position +20m ahead relative to player
         Model copModel = new Model("m24_1_prop_m41_ghost_cop_01a");
@@ -308,18 +308,18 @@ public class HauntedForest : Script
                 ghostCops.Add(copProp);
             }
 
-            propsSpawned = true;
-            propsSpawnTime = Game.GameTime;
+            ghostCopsSpawned = true;
+            ghostCopsSpawnTime = Game.GameTime;
             copModel.MarkAsNoLongerNeeded();
         }
     }
 
     private void StartBloodEffectSequence()
     {
-        chosenEffect = bloodEffects[random.Next(bloodEffects.Length)];
-        isPtfxActive = true;
-        ptfxStartTime = Game.GameTime;
-        lastPtfxSpawnTime = 0;
+        chosenBloodEffect = bloodEffects[random.Next(bloodEffects.Length)];
+        isBloodFxActive = true;
+        bloodFxStartTime = Game.GameTime;
+        lastBloodFxSpawnTime = 0;
     }
 
     private void SpawnSinglePtfx(Ped playerPed, string effectName)
@@ -563,9 +563,9 @@ public class HauntedForest : Script
     private void HandleTimedEvents(Ped playerPed)
     {
         // Delete ghost cop cars after 2 seconds
-        if (propsSpawned && Game.GameTime - propsSpawnTime >= 2000)
+        if (ghostCopsSpawned && Game.GameTime - ghostCopsSpawnTime >= 2000)
         {
-            DeleteProps();
+            DeleteGhostCops();
         }
 
         // Stop fire after 3 seconds
@@ -575,18 +575,18 @@ public class HauntedForest : Script
         }
 
         // Manage Blood Effect / PTFX sequence (0.4s interval for 3.0s)
-        if (isPtfxActive)
+        if (isBloodFxActive)
         {
             // Spawn at most one blood effect every 0.4s
-            if (Game.GameTime - lastPtfxSpawnTime >= 400)
+            if (Game.GameTime - lastBloodFxSpawnTime >= 400)
             {
-                SpawnSinglePtfx(playerPed, chosenEffect);
-                lastPtfxSpawnTime = Game.GameTime;
+                SpawnSinglePtfx(playerPed, chosenBloodEffect);
+                lastBloodFxSpawnTime = Game.GameTime;
             }
 
-            if (Game.GameTime - ptfxStartTime >= 3000)
+            if (Game.GameTime - bloodFxStartTime >= 3000)
             {
-                isPtfxActive = false;
+                isBloodFxActive = false;
                 TriggerPushEvent(playerPed);
             }
         }
@@ -604,7 +604,7 @@ public class HauntedForest : Script
         }
     }
 
-    private void DeleteProps()
+    private void DeleteGhostCops()
     {
         foreach (Prop cop in ghostCops)
         {
@@ -614,7 +614,7 @@ public class HauntedForest : Script
             }
         }
         ghostCops.Clear();
-        propsSpawned = false;
+        ghostCopsSpawned = false;
     }
 
     private void DeleteLanterns()
@@ -662,11 +662,11 @@ public class HauntedForest : Script
             timecycleActive = false;
         }
 
-        DeleteProps();
+        DeleteGhostCops();
         DeleteLanterns();
         StopFlameFx();
         StopFire(playerPed);
-        isPtfxActive = false;
+        isBloodFxActive = false;
 
         // Pause skeleton logic but do not over-write the persistent variables
         if (skeletonPed != null && skeletonPed.Exists())
@@ -695,11 +695,11 @@ public class HauntedForest : Script
             timecycleActive = false;
         }
 
-        DeleteProps();
+        DeleteGhostCops();
         DeleteLanterns();
         StopFlameFx();
         StopFire(playerPed);
-        isPtfxActive = false;
+        isBloodFxActive = false;
 
         // Cleanup Skeleton Boss
         if (skeletonPed != null && skeletonPed.Exists())
@@ -717,7 +717,7 @@ public class HauntedForest : Script
 
         accumulatedZoneTime = 0;
         accumulatedSpookyEventTime = 0;
-        eventTriggered = false;
+        ghostCopTriggered = false;
         soundPlayed = false;
         savedSkeletonHealth = 3000;
     }
@@ -735,7 +735,7 @@ public class HauntedForest : Script
             Function.Call(Hash.CLEAR_TIMECYCLE_MODIFIER);
         }
 
-        DeleteProps();
+        DeleteGhostCops();
         DeleteLanterns();
         StopFlameFx();
 
@@ -745,7 +745,7 @@ public class HauntedForest : Script
         if (skeletonPed != null && skeletonPed.Exists()) skeletonPed.Delete();
         skeletonPed = null;
 
-        isPtfxActive = false;
+        isBloodFxActive = false;
 
         if (spookySoundPlayer != null)
         {
