@@ -34,7 +34,6 @@ public class HauntedForest : Script
     private int fireStartTime = 0;
 
     // --- RANDOM EVENTS ---
-    private int lastSpookyEventTime = 0;
     private readonly Random random = new Random();
     private readonly string[] bloodEffects = { "blood_animal_maul", "td_blood_stab", "ent_sht_blood", "blood_fall" };
     private bool isBloodFxActive = false;
@@ -130,8 +129,7 @@ public class HauntedForest : Script
     {
         if (isSkeletonDefeated) return;
 
-        Player player = Game.Player;
-        Ped playerPed = player.Character;
+        Ped playerPed = Game.Player.Character;
 
         if (playerPed == null || !playerPed.Exists()) return;
 
@@ -146,8 +144,7 @@ public class HauntedForest : Script
         bool isInTimeWindow = currentHour >= 23 || currentHour < 4;
 
         // Check forest zone
-        float distance = playerPos.DistanceTo(zoneCenter);
-        bool isInsideZoneNow = distance <= zoneRadius;
+        bool isInsideZoneNow = playerPos.DistanceTo(zoneCenter) <= zoneRadius;
 
         if (isInTimeWindow)
         {
@@ -271,8 +268,7 @@ public class HauntedForest : Script
 
     private void TriggerRandomEvent(Ped playerPed)
     {
-        int r = random.Next(3);
-        switch (r)
+        switch (random.Next(3))
         {
             case 0:
                 SpawnLanternsAroundPlayer(playerPed);
@@ -298,8 +294,7 @@ public class HauntedForest : Script
             while (!copModel.IsLoaded) Script.Wait(0);
 
             Vector3 offsetPos = playerPed.GetOffsetPosition(new Vector3(0f, 20f, 0f));
-            float groundZ = GetGroundZ(offsetPos);
-            offsetPos.Z = groundZ + 0.1f; // slight clearance
+            offsetPos.Z = GetGroundZ(offsetPos) + 0.1f; // slight clearance
 
             Prop copProp = World.CreateProp(copModel, offsetPos, playerPed.Rotation, false, false);
             if (copProp != null && copProp.Exists())
@@ -380,7 +375,7 @@ public class HauntedForest : Script
         }
 
         // Set player on fire locally
-        Function.Call(Hash.START_ENTITY_FIRE, (Entity)playerPed);
+        Function.Call(Hash.START_ENTITY_FIRE, playerPed);
         fireActive = true;
         fireStartTime = Game.GameTime;
     }
@@ -533,10 +528,9 @@ public class HauntedForest : Script
         Vector3 tpPos = new Vector3(playerPos.X + x, playerPos.Y + y, playerPos.Z);
 
         // Find ground Z coordinate to keep the skeleton on the ground
-        float groundZ = GetGroundZ(tpPos);
-        tpPos.Z = groundZ + 0.1f;
+        tpPos.Z = GetGroundZ(tpPos) + 0.1f;
 
-        // Set entity coordinates only (no animation/code change)
+        // Set entity coordinates only
         skeletonPed.Position = tpPos;
     }
 
@@ -544,9 +538,7 @@ public class HauntedForest : Script
     {
         // Ragdoll and throw the player backward
         playerPed.Ragdoll(1500, RagdollType.Normal);
-        Vector3 backwards = -playerPed.ForwardVector;
-        Vector3 pushVelocity = (backwards * 12f) + new Vector3(0f, 0f, 4f);
-        playerPed.Velocity = pushVelocity;
+        playerPed.Velocity = (-playerPed.ForwardVector * 12f) + new Vector3(0f, 0f, 4f);
     }
 
     private void SetupGhostProp(Prop prop)
@@ -647,7 +639,7 @@ public class HauntedForest : Script
     {
         if (fireActive && playerPed != null && playerPed.Exists())
         {
-            Function.Call(Hash.STOP_ENTITY_FIRE, (Entity)playerPed);
+            Function.Call(Hash.STOP_ENTITY_FIRE, playerPed);
         }
         fireActive = false;
     }
