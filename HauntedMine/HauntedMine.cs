@@ -10,8 +10,8 @@ public class HauntedMine : Script {
     float activeFilmHeading;
 
     Vector3 activeSkelTrigger, activeSkelSpawn;
-    readonly Vector3 targetPosition = new Vector3(-487.0f, 1985.0f, 124.0f);
-    readonly float checkRadius = 129.0f;
+    readonly Vector3 zoneCenter = new Vector3(-487.0f, 1985.0f, 124.0f);
+    readonly float zoneRadius = 129.0f;
 
     bool wasInRange = false;
     int baseMaxHealth = 200;
@@ -156,9 +156,9 @@ public class HauntedMine : Script {
         Ped playerPed = Game.Player.Character;
         if (playerPed == null || !playerPed.Exists()) return;
 
-        float distanceToTarget = playerPed.Position.DistanceTo(targetPosition);
+        float distanceToZoneCenter = playerPed.Position.DistanceTo(zoneCenter);
 
-        if (distanceToTarget <= checkRadius) {
+        if (distanceToZoneCenter <= zoneRadius) {
             if (!wasInRange) {
                 baseMaxHealth = playerPed.MaxHealth;
                 playerPed.MaxHealth = 2000;
