@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Media;
 using GTA;
 using GTA.Math;
@@ -16,7 +17,7 @@ public class HauntedMine : Script {
     bool wasInRange = false;
     int baseMaxHealth = 200;
 
-    readonly string soundFolder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"HauntedSounds");
+    readonly string soundFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HauntedSounds");
     readonly string[] soundFiles = new string[] { "sound01.wav", "sound02.wav" };
 
     DateTime nextSoundTime = DateTime.MinValue;
@@ -137,15 +138,14 @@ public class HauntedMine : Script {
     }
 
     void PlayRandomSound() {
-        string randomFile = soundFiles[random.Next(soundFiles.Length)];
-        PlaySpecificSound(randomFile);
+        PlaySpecificSound(soundFiles[random.Next(soundFiles.Length)]);
     }
 
     void PlaySpecificSound(string fileName) {
         try {
-            string path = System.IO.Path.Combine(soundFolder, fileName);
-            if (System.IO.File.Exists(path)) {
-                using (System.Media.SoundPlayer player = new System.Media.SoundPlayer(path)) {
+            string path = Path.Combine(soundFolder, fileName);
+            if (File.Exists(path)) {
+                using (SoundPlayer player = new SoundPlayer(path)) {
                     player.Play();
                 }
             }
@@ -156,9 +156,7 @@ public class HauntedMine : Script {
         Ped playerPed = Game.Player.Character;
         if (playerPed == null || !playerPed.Exists()) return;
 
-        float distanceToZoneCenter = playerPed.Position.DistanceTo(zoneCenter);
-
-        if (distanceToZoneCenter <= zoneRadius) {
+        if (playerPed.Position.DistanceTo(zoneCenter) <= zoneRadius) {
             if (!wasInRange) {
                 baseMaxHealth = playerPed.MaxHealth;
                 playerPed.MaxHealth = 2000;
